@@ -98,7 +98,7 @@ namespace unmkbundle
                             //文件名的位置
                             uint name_pos = r.ReadUInt32();
                             //压缩数据的位置
-                            uint data_compressed__pos = r.ReadUInt32();
+                            uint data_compressed_pos = r.ReadUInt32();
                             //源文件大小
                             uint source_size = r.ReadUInt32();
                             //压缩大小
@@ -108,10 +108,10 @@ namespace unmkbundle
                             MonoBundledAssembly mba = new MonoBundledAssembly()
                             {
                                 name_pos = name_pos,
-                                data_compressed_pos = data_compressed__pos,
+                                data_compressed_pos = data_compressed_pos,
                                 size = source_size,
                                 name = ReadName(name_pos),
-                                data_compressed = ReadData(data_compressed__pos, compressed_size)
+                                data_compressed = ReadData(data_compressed_pos, compressed_size)
                             };
 
                             Console.WriteLine(string.Format("从 [{0}] 解压 [{1}] 到 [{2}]", item.FileName, mba.name, folderName));

@@ -27,7 +27,7 @@ namespace unmkbundle
         static List<uint> CompressedAssemblyItemPosList = new List<uint>();
         static List<CompressedAssembly> CompressedAssemblyList = new List<CompressedAssembly>();
 
-        static byte[] Bytes_client;
+        static byte[] Bytes_file;
 
         /// <summary>
         /// Taken once at startup, so all files of one run share the same timestamp suffix.
@@ -48,13 +48,13 @@ namespace unmkbundle
                 // are reset for each file to keep one file's entries out of the next.
                 CompressedAssemblyItemPosList = new List<uint>();
                 CompressedAssemblyList = new List<CompressedAssembly>();
-                Bytes_client = null;
+                Bytes_file = null;
 
 
                 string folderName = item.FileName + "_" + currentTime;
                 //读取到内存当中
-                Bytes_client = File.ReadAllBytes(item.FileName);
-                using (MemoryStream ms = new MemoryStream(Bytes_client))
+                Bytes_file = File.ReadAllBytes(item.FileName);
+                using (MemoryStream ms = new MemoryStream(Bytes_file))
                 using (BinaryReader my = new BinaryReader(ms))
                 {
                     #region 读取分面位置
@@ -86,7 +86,7 @@ namespace unmkbundle
                     }
                     #region 处理分块
 
-                    using (MemoryStream ms_cassm_item = new MemoryStream(Bytes_client))
+                    using (MemoryStream ms_cassm_item = new MemoryStream(Bytes_file))
                     {
                         // Each entry is four uint fields in order: name pointer, compressed data
                         // pointer, uncompressed size, compressed size. A pointer below base_offset
@@ -193,7 +193,7 @@ namespace unmkbundle
             // Scans to the zero terminator to find the length, then rereads that many bytes; a
             // name with no terminator throws at end of stream.
             string str = string.Empty;
-            using (MemoryStream ms = new MemoryStream(Bytes_client))
+            using (MemoryStream ms = new MemoryStream(Bytes_file))
             using (BinaryReader my = new BinaryReader(ms))
             {
                 my.BaseStream.Seek(pos - base_offset, SeekOrigin.Begin);
@@ -223,7 +223,7 @@ namespace unmkbundle
         static byte[] ReadData(uint pos, uint compressed_size)
         {
             byte[] bytes;
-            using (MemoryStream ms = new MemoryStream(Bytes_client))
+            using (MemoryStream ms = new MemoryStream(Bytes_file))
             using (BinaryReader my = new BinaryReader(ms))
             {
                 my.BaseStream.Seek(pos - base_offset, SeekOrigin.Begin);

@@ -197,9 +197,8 @@ namespace unmkbundle
             using (BinaryReader my = new BinaryReader(ms))
             {
                 my.BaseStream.Seek(pos - base_offset, SeekOrigin.Begin);
-                byte b = 0;
                 int len = 0;
-                while ((b = my.ReadByte()) != 0)
+                while (my.ReadByte() != 0)
                 {
                     len++;
                 }
